@@ -1,0 +1,226 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using Image = System.Drawing.Image;
+using ICSharpCode.SharpZipLib.Zip;
+using ImageMagick;
+
+namespace pptCompress
+{
+    internal class Program
+    {
+        public const int CompressionLevelMin = (int)0;
+        public const int CompressionLevelMax = (int)9;
+        private static void Main(string[] args)
+        {
+            // Only the existence of args[0] is checked here; args[1] and args[2] are read later
+            // without a length check, so fewer than three arguments throws outside the try block.
+            if (args.Length == 0 || !File.Exists(args[0]))
+            {
+                return;
+            }
+            var appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
+            var basePicPath = Path.GetFileNameWithoutExtension(args[0]);
+            // The empty .txt file named after the input is added to the archive before any image
+            // is rewritten; it is deleted from disk at the end but stays inside the zip.
+            if (!File.Exists(appPath + basePicPath + ".txt"))
+            {
+                var fs = new FileStream(appPath + basePicPath + ".txt", FileMode.OpenOrCreate);
+                fs.Close();
+            }
+            string contentStr, zipEntryName, extensionStr;
+            int ff = 0;
+            bool isPhotoFormatted = false;
+            // Quality is passed unchanged to Magick.NET for every image; a non-numeric third
+            // argument throws here, before the archive is opened.
+            int quality = Int32.Parse(args[2]);
+
+            try
+            {
+                // The input file itself is edited in place through BeginUpdate/CommitUpdate;
+                // File.Copy afterwards copies the already modified file to args[1].
+                using (ZipFile zipFile = new ZipFile(args[0]))
+                {
+                    //看檔案裡面是否包含特定影像擋, 通常是影像圖片, 如果是這些特定影像檔, 通常背景會是照片
+                    ff = zipFile.FindEntry("ppt/media/image1.png", false);
+                    int ff2 = zipFile.FindEntry("ppt/media/image1.jpeg", false);
+                    int ff3 = zipFile.FindEntry("ppt/media/image1.jpg", false);
+                    int ff4 = zipFile.FindEntry("word/media/image1.png", false);
+                    int ff5 = zipFile.FindEntry("word/media/image1.jpeg", false);
+                    int ff6 = zipFile.FindEntry("word/media/image1.jpg", false);
+
+                    // If any of the six image1 entries exists, the document is treated as having a
+                    // photo background and XML parts are left untouched.
+                    if (ff != -1 || ff2 != -1 || ff3 != -1 || ff4 != -1 || ff5 != -1 || ff6 != -1)
+                    {
+                        //有包含特定影像格式
+                        isPhotoFormatted = true;
+                    }
+
+                    zipFile.BeginUpdate();
+                    zipFile.Add(appPath + basePicPath + ".txt");
+                    zipFile.CommitUpdate();
+                    // Each entry is rewritten under its own name with a separate commit, so every
+                    // image triggers a full archive rewrite while the enumeration continues.
+                    foreach (ZipEntry zipEntry in zipFile)
+                    {
+                        zipEntryName = zipEntry.Name;
+                        // The content types part is skipped so it is never passed to the XML
+                        // whitespace trimming.
+                        if (zipEntryName == "[Content_Types].xml")
+                        {
+                            continue;
+                        }
+
+                        extensionStr = Path.GetExtension(zipEntryName);
+
+
+                        ZipEntry ze = zipFile.GetEntry(zipEntryName);
+                        if ((object)ze != null)
+                        {
+                            #region 壓縮方式-png
+                            // The extension match is case-sensitive, so ".PNG" or ".JPG" entries
+                            // are neither recompressed nor trimmed.
+                            if (extensionStr == ".png")
+                            {
+                                using (Stream sr = zipFile.GetInputStream(ze))
+                                {
+                                    // PNGs are first decoded and saved through System.Drawing to a
+                                    // temporary file named after the input, then reopened by
+                                    // Magick.NET, stripped of metadata and written over the same
+                                    // path.
+                                    Image imgPng = Image.FromStream(sr);
+                                    imgPng.Save(appPath + basePicPath + ".png");
+                                    using (ImageMagick.MagickImage image = new ImageMagick.MagickImage(appPath + basePicPath + ".png"))
+                                    {
+                                        image.Quality = quality;
+                                        image.Strip();
+                                        image.Write(appPath + basePicPath + ".png", MagickFormat.Png);
+                                    }
+                                    zipFile.BeginUpdate();
+                                    zipFile.Add(appPath + basePicPath + ".png", zipEntryName);
+                                    zipFile.CommitUpdate();
+                                    // The temporary image is deleted only after the commit has
+                                    // read it into the archive.
+                                    File.Delete((appPath + basePicPath + ".png"));
+                                    continue;
+                                }
+                            }
+                            #endregion
+
+                            #region 壓縮方式-jpg
+                            if (extensionStr == ".jpg")
+                            {
+                                using (Stream sr = zipFile.GetInputStream(ze))
+                                {
+                                    using (ImageMagick.MagickImage image = new ImageMagick.MagickImage(sr))
+                                    {
+                                        image.Quality = quality;
+                                        image.Strip();
+                                        image.Write(appPath + basePicPath + ".jpg", MagickFormat.Jpg);
+                                    }
+                                    zipFile.BeginUpdate();
+                                    zipFile.Add(appPath + basePicPath + ".jpg", zipEntryName);
+                                    zipFile.CommitUpdate();
+                                    File.Delete((appPath + basePicPath + ".jpg"));
+                                    continue;
+                                }
+                            }
+                            #endregion
+
+                            #region 壓縮方式-jpeg
+                            if (extensionStr == ".jpeg")
+                            {
+                                using (Stream sr = zipFile.GetInputStream(ze))
+                                {
+                                    using (ImageMagick.MagickImage image = new ImageMagick.MagickImage(sr))
+                                    {
+                                        image.Quality = quality;
+                                        image.Strip();
+                                        image.Write(appPath + basePicPath + ".jpeg", MagickFormat.Jpeg);
+                                    }
+                                    zipFile.BeginUpdate();
+                                    zipFile.Add(appPath + basePicPath + ".jpeg", zipEntryName);
+                                    zipFile.CommitUpdate();
+                                    File.Delete((appPath + basePicPath + ".jpeg"));
+                                    continue;
+                                }
+                            }
+                            #endregion
+
+                            #region 壓縮方式-xml
+
+
+                            if (!isPhotoFormatted)
+                            {
+                                if (extensionStr == ".xml" || extensionStr == ".XML")
+                                {
+                                    using (Stream sr = zipFile.GetInputStream(ze))
+                                    {
+                                        // The whole XML part is read as text; an empty part is
+                                        // left as it is.
+                                        contentStr = ((TextReader)new StreamReader((Stream)sr)).ReadToEnd();
+                                    }
+
+                                    if (contentStr != string.Empty)
+                                    {
+                                        zipFile.BeginUpdate();
+                                        // The trimmed text is re-encoded as UTF-8 regardless of
+                                        // the original encoding of the part.
+                                        zipFile.Add((IStaticDataSource)new StateDataSource(cleanStringEmpty(contentStr)), zipEntryName);
+                                        zipFile.CommitUpdate();
+                                    }
+                                }
+                            }
+                            #endregion
+
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                var a = e.Message;
+
+            }
+            File.Copy(args[0], args[1], true);
+            if (File.Exists(appPath + basePicPath + ".txt"))
+            {
+                File.Delete(appPath + basePicPath + ".txt");
+            }
+        }
+
+        //用來清除XML檔案內頭尾的空白 以及 <P></P>區段清除
+        private static string cleanStringEmpty(string str)
+        {
+            if (!string.IsNullOrEmpty(str))
+            {
+                StringBuilder sb = new StringBuilder();
+                // Splitting on "</p><p>" drops that exact delimiter; each piece is trimmed and
+                // joined directly, so "<a> x </p><p> y </b>" becomes "<a> xy </b>".
+                string[] sArray = str.ToString().Split(new string[] { "</p><p>" }, StringSplitOptions.RemoveEmptyEntries);
+                for (int j = 0; j < sArray.Length; j++)
+                {
+                    sb.Append(sArray[j].Trim());
+                }
+                return sb.ToString();
+            }
+            // Null is returned for null or empty input; GetSource then yields a null stream.
+            return null;
+        }
+        class StateDataSource : IStaticDataSource //xml靜態數據源，
+        {
+            private string source;
+            public StateDataSource(string source)
+            {
+                this.source = source;
+            }
+
+            public Stream GetSource()
+            {
+                return source != null ? new MemoryStream(Encoding.UTF8.GetBytes(source)) : null;
+            }
+        }
+    }
+}
