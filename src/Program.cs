@@ -34,7 +34,7 @@ namespace pptCompress
             bool isPhotoFormatted = false;
             // Quality is passed unchanged to Magick.NET for every image; a non-numeric third
             // argument throws here, before the archive is opened.
-            int quality = Int32.Parse(args[2]);
+            uint quality = UInt32.Parse(args[2]);
 
             try
             {
