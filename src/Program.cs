@@ -35,12 +35,14 @@ namespace pptCompress
             // Quality is passed unchanged to Magick.NET for every image; a non-numeric third
             // argument throws here, before the archive is opened.
             uint quality = UInt32.Parse(args[2]);
+            var workPath = Path.GetTempFileName();
+            File.Copy(args[0], workPath, true);
 
             try
             {
-                // The input file itself is edited in place through BeginUpdate/CommitUpdate;
-                // File.Copy afterwards copies the already modified file to args[1].
-                using (ZipFile zipFile = new ZipFile(args[0]))
+                // A temporary copy of the input is edited through BeginUpdate/CommitUpdate;
+                // File.Copy afterwards copies it to args[1] only when every part succeeded.
+                using (ZipFile zipFile = new ZipFile(workPath))
                 {
                     //看檔案裡面是否包含特定影像擋, 通常是影像圖片, 如果是這些特定影像檔, 通常背景會是照片
                     ff = zipFile.FindEntry("ppt/media/image1.png", false);
@@ -178,13 +180,15 @@ namespace pptCompress
                         }
                     }
                 }
+                File.Copy(workPath, args[1], true);
             }
             catch (Exception e)
             {
                 var a = e.Message;
-
+                Console.Error.WriteLine(a);
+                Environment.ExitCode = 1;
             }
-            File.Copy(args[0], args[1], true);
+            File.Delete(workPath);
             if (File.Exists(appPath + basePicPath + ".txt"))
             {
                 File.Delete(appPath + basePicPath + ".txt");

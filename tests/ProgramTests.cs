@@ -61,9 +61,11 @@ namespace pptCompress.Tests
             byte[] jpg = Noise(MagickFormat.Jpeg), png = Noise(MagickFormat.Png);
             var input = MakeDocument("job1.pptx", ("ppt/media/image2.jpg", jpg), ("ppt/media/image3.jpeg", jpg), ("ppt/media/image4.png", png));
             var output = Path.Combine(dir, "job1-small.pptx");
+            var original = File.ReadAllBytes(input);
 
             Run(input, output, "50");
 
+            Assert.Equal(original, File.ReadAllBytes(input));
             Assert.True(File.Exists(output));
             Assert.True(Read(output, "ppt/media/image2.jpg").Length < jpg.Length);
             Assert.True(Read(output, "ppt/media/image3.jpeg").Length < jpg.Length);
@@ -73,6 +75,19 @@ namespace pptCompress.Tests
             {
                 Assert.Equal(120u, image.Width);
             }
+        }
+
+        [Fact]
+        public void LeavesNoOutputWhenAnImageCannotBeRead()
+        {
+            var input = MakeDocument("job1-bad.pptx", ("ppt/media/image2.jpg", Encoding.UTF8.GetBytes("not a jpeg")));
+            var output = Path.Combine(dir, "job1-bad-small.pptx");
+
+            Run(input, output, "50");
+
+            Assert.Equal(1, Environment.ExitCode);
+            Environment.ExitCode = 0;
+            Assert.False(File.Exists(output));
         }
 
         [Fact]
