@@ -201,14 +201,13 @@ namespace pptCompress
             if (!string.IsNullOrEmpty(str))
             {
                 StringBuilder sb = new StringBuilder();
-                // Splitting on "</p><p>" drops that exact delimiter; each piece is trimmed and
-                // joined directly, so "<a> x </p><p> y </b>" becomes "<a> xy </b>".
-                string[] sArray = str.ToString().Split(new string[] { "</p><p>" }, StringSplitOptions.RemoveEmptyEntries);
+                // Splitting on "<p></p>" drops the empty sections; only the whole text is trimmed.
+                string[] sArray = str.ToString().Split(new string[] { "<p></p>" }, StringSplitOptions.RemoveEmptyEntries);
                 for (int j = 0; j < sArray.Length; j++)
                 {
-                    sb.Append(sArray[j].Trim());
+                    sb.Append(sArray[j]);
                 }
-                return sb.ToString();
+                return sb.ToString().Trim();
             }
             // Null is returned for null or empty input; GetSource then yields a null stream.
             return null;

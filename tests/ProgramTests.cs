@@ -95,12 +95,12 @@ namespace pptCompress.Tests
         {
             var types = "  <Types> </p><p> x </Types>  ";
             var input = MakeDocument("job2.pptx", ("[Content_Types].xml", Encoding.UTF8.GetBytes(types)),
-                ("ppt/slides/slide1.xml", Encoding.UTF8.GetBytes("  <p:sld> a </p><p> b </p:sld>  ")), ("ppt/empty.xml", new byte[0]));
+                ("ppt/slides/slide1.xml", Encoding.UTF8.GetBytes("  <p:sld> a </p><p> b <p></p></p:sld>  ")), ("ppt/empty.xml", new byte[0]));
             var output = Path.Combine(dir, "job2-small.pptx");
 
             Run(input, output, "50");
 
-            Assert.Equal("<p:sld> ab </p:sld>", Text(output, "ppt/slides/slide1.xml"));
+            Assert.Equal("<p:sld> a </p><p> b </p:sld>", Text(output, "ppt/slides/slide1.xml"));
             Assert.Equal(types, Text(output, "[Content_Types].xml"));
             Assert.Empty(Read(output, "ppt/empty.xml"));
         }
