@@ -75,15 +75,13 @@ namespace pptCompress
                             continue;
                         }
 
-                        extensionStr = Path.GetExtension(zipEntryName);
+                        extensionStr = Path.GetExtension(zipEntryName).ToLowerInvariant();
 
 
                         ZipEntry ze = zipFile.GetEntry(zipEntryName);
                         if ((object)ze != null)
                         {
                             #region 壓縮方式-png
-                            // The extension match is case-sensitive, so ".PNG" or ".JPG" entries
-                            // are neither recompressed nor trimmed.
                             if (extensionStr == ".png")
                             {
                                 using (Stream sr = zipFile.GetInputStream(ze))
@@ -94,6 +92,7 @@ namespace pptCompress
                                     // path.
                                     Image imgPng = Image.FromStream(sr);
                                     imgPng.Save(appPath + basePicPath + ".png");
+                                    imgPng.Dispose();
                                     using (ImageMagick.MagickImage image = new ImageMagick.MagickImage(appPath + basePicPath + ".png"))
                                     {
                                         image.Quality = quality;
