@@ -155,7 +155,7 @@ namespace pptCompress
 
                             if (!isPhotoFormatted)
                             {
-                                if (extensionStr == ".xml" || extensionStr == ".XML")
+                                if (extensionStr == ".xml")
                                 {
                                     using (Stream sr = zipFile.GetInputStream(ze))
                                     {
