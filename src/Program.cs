@@ -30,7 +30,7 @@ namespace pptCompress
                 fs.Close();
             }
             string contentStr, zipEntryName, extensionStr;
-            int ff = 0;
+            int pptPngIndex = 0;
             bool isPhotoFormatted = false;
             // Quality is passed unchanged to Magick.NET for every image; a non-numeric third
             // argument throws here, before the archive is opened.
@@ -45,16 +45,16 @@ namespace pptCompress
                 using (ZipFile zipFile = new ZipFile(workPath))
                 {
                     //看檔案裡面是否包含特定影像擋, 通常是影像圖片, 如果是這些特定影像檔, 通常背景會是照片
-                    ff = zipFile.FindEntry("ppt/media/image1.png", false);
-                    int ff2 = zipFile.FindEntry("ppt/media/image1.jpeg", false);
-                    int ff3 = zipFile.FindEntry("ppt/media/image1.jpg", false);
-                    int ff4 = zipFile.FindEntry("word/media/image1.png", false);
-                    int ff5 = zipFile.FindEntry("word/media/image1.jpeg", false);
-                    int ff6 = zipFile.FindEntry("word/media/image1.jpg", false);
+                    pptPngIndex = zipFile.FindEntry("ppt/media/image1.png", false);
+                    int pptJpegIndex = zipFile.FindEntry("ppt/media/image1.jpeg", false);
+                    int pptJpgIndex = zipFile.FindEntry("ppt/media/image1.jpg", false);
+                    int wordPngIndex = zipFile.FindEntry("word/media/image1.png", false);
+                    int wordJpegIndex = zipFile.FindEntry("word/media/image1.jpeg", false);
+                    int wordJpgIndex = zipFile.FindEntry("word/media/image1.jpg", false);
 
                     // If any of the six image1 entries exists, the document is treated as having a
                     // photo background and XML parts are left untouched.
-                    if (ff != -1 || ff2 != -1 || ff3 != -1 || ff4 != -1 || ff5 != -1 || ff6 != -1)
+                    if (pptPngIndex != -1 || pptJpegIndex != -1 || pptJpgIndex != -1 || wordPngIndex != -1 || wordJpegIndex != -1 || wordJpgIndex != -1)
                     {
                         //有包含特定影像格式
                         isPhotoFormatted = true;
