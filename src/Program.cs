@@ -10,8 +10,8 @@ namespace pptCompress
 {
     internal class Program
     {
-        public const int CompressionLevelMin = (int)0;
-        public const int CompressionLevelMax = (int)9;
+        public const int CompressionLevelMin = 0;
+        public const int CompressionLevelMax = 9;
         private static void Main(string[] args)
         {
             // Only the existence of args[0] is checked here; args[1] and args[2] are read later
@@ -79,7 +79,7 @@ namespace pptCompress
 
 
                         ZipEntry ze = zipFile.GetEntry(zipEntryName);
-                        if ((object)ze != null)
+                        if (ze != null)
                         {
                             #region 壓縮方式-png
                             if (extensionStr == ".png")
@@ -161,7 +161,7 @@ namespace pptCompress
                                     {
                                         // The whole XML part is read as text; an empty part is
                                         // left as it is.
-                                        contentStr = ((TextReader)new StreamReader((Stream)sr)).ReadToEnd();
+                                        contentStr = new StreamReader(sr).ReadToEnd();
                                     }
 
                                     if (contentStr != string.Empty)
@@ -169,7 +169,7 @@ namespace pptCompress
                                         zipFile.BeginUpdate();
                                         // The trimmed text is re-encoded as UTF-8 regardless of
                                         // the original encoding of the part.
-                                        zipFile.Add((IStaticDataSource)new StateDataSource(cleanStringEmpty(contentStr)), zipEntryName);
+                                        zipFile.Add(new StateDataSource(cleanStringEmpty(contentStr)), zipEntryName);
                                         zipFile.CommitUpdate();
                                     }
                                 }
@@ -201,7 +201,7 @@ namespace pptCompress
             {
                 StringBuilder sb = new StringBuilder();
                 // Splitting on "<p></p>" drops the empty sections; only the whole text is trimmed.
-                string[] sArray = str.ToString().Split(new string[] { "<p></p>" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] sArray = str.Split(new string[] { "<p></p>" }, StringSplitOptions.RemoveEmptyEntries);
                 for (int j = 0; j < sArray.Length; j++)
                 {
                     sb.Append(sArray[j]);
