@@ -183,8 +183,7 @@ namespace pptCompress
             }
             catch (Exception e)
             {
-                var a = e.Message;
-                Console.Error.WriteLine(a);
+                Console.Error.WriteLine(e.Message);
                 Environment.ExitCode = 1;
             }
             File.Delete(workPath);
